@@ -238,6 +238,7 @@ public class Process
         }
     }
 
+    [StructLayout(LayoutKind.Sequential)]
     public class ProcessInfo
     {
         public IntPtr hProcess;

@@ -1,0 +1,92 @@
+/* Stand-in for the Windows CE device's coredll.dll, with only the functions that src/Process.cs
+ * calls, doing their work on Linux: programs start and are waited for through POSIX calls. The build loads a copy of this
+ * library under each name that src/Process.cs imports, so no state is kept between calls: a
+ * process or thread handle is the process ID itself. */
+#include <errno.h>
+#include <spawn.h>
+#include <stdint.h>
+#include <stdlib.h>
+#include <sys/wait.h>
+#include <unistd.h>
+#include <string.h>
+
+#define WAIT_OBJECT_0 0u
+#define WAIT_FAILED 0xFFFFFFFFu
+#define STILL_ACTIVE 259
+
+extern char **environ;
+
+typedef struct { intptr_t hProcess, hThread, ProcessID, ThreadID; } PROCESS_INFORMATION;
+
+/* The device path, with WINCE_ROOT in front and '\' turned into '/', starts with cmdLine split
+ * at spaces as its arguments. */
+int CreateProcess(const char *imageName, const char *cmdLine, void *processAttributes,
+                  void *threadAttributes, int inheritHandles, int creationFlags, void *environment,
+                  void *currentDir, void *startupInfo, PROCESS_INFORMATION *pi)
+{
+    const char *root = getenv("WINCE_ROOT");
+    char *path, *args, **argv, *rest;
+    int argc = 0, error;
+    pid_t pid;
+
+    if (!imageName)
+        return 0;
+    if (!root)
+        root = "";
+    path = malloc(strlen(root) + strlen(imageName) + 1);
+    strcat(strcpy(path, root), imageName);
+    for (char *c = path; *c; c++)
+        if (*c == '\\')
+            *c = '/';
+    args = strdup(cmdLine ? cmdLine : "");
+    argv = malloc((strlen(args) / 2 + 3) * sizeof *argv);
+    argv[argc++] = path;
+    for (char *arg = strtok_r(args, " ", &rest); arg; arg = strtok_r(NULL, " ", &rest))
+        argv[argc++] = arg;
+    argv[argc] = NULL;
+    error = posix_spawn(&pid, path, NULL, NULL, argv, environ);
+    free(argv);
+    free(args);
+    free(path);
+    if (error)
+        return 0;
+    pi->hProcess = pi->hThread = pi->ProcessID = pi->ThreadID = pid;
+    return 1;
+}
+
+/* Every timeout is taken as INFINITE, the one that src/Process.cs passes. The ended process is
+ * left unreaped, so that GetExitCodeProcess can still read its exit code. */
+uint32_t WaitForSingleObject(intptr_t handle, uint32_t milliseconds)
+{
+    siginfo_t info;
+    int result;
+
+    if (handle <= 0)
+        return WAIT_FAILED;
+    do
+        result = waitid(P_PID, (id_t)handle, &info, WEXITED | WNOWAIT);
+    while (result < 0 && errno == EINTR);
+    return result < 0 ? WAIT_FAILED : WAIT_OBJECT_0;
+}
+
+int GetExitCodeProcess(intptr_t handle, int *exitCode)
+{
+    int status;
+    pid_t result;
+
+    if (handle <= 0)
+        return 0;
+    do
+        result = waitpid((pid_t)handle, &status, WNOHANG);
+    while (result < 0 && errno == EINTR);
+    if (result < 0)
+        return 0;
+    *exitCode = result == 0 ? STILL_ACTIVE
+              : WIFEXITED(status) ? WEXITSTATUS(status) : 128 + WTERMSIG(status);
+    return 1;
+}
+
+int CloseHandle(intptr_t handle)
+{
+    return handle != 0;
+}

@@ -1,0 +1,57 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Xunit;
+
+public class ProcessTests
+{
+    static string TempDir()
+    {
+        return Directory.CreateTempSubdirectory("wince").FullName;
+    }
+
+    static string Script(string dir, string name, string body)
+    {
+        string path = Path.Combine(dir, name);
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        File.WriteAllText(path, "#!/bin/sh\n" + body + "\n");
+        File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        return path;
+    }
+
+    static bool WaitFor(Func<bool> condition)
+    {
+        for (int i = 0; i < 100 && !condition(); i++)
+            Thread.Sleep(100);
+        return condition();
+    }
+
+    [Fact]
+    public void SpecialFileStartsFinishOsWithoutWaiting()
+    {
+        string root = TempDir();
+        string ran = Path.Combine(root, "ran");
+        Script(root, "sdmmcdisk/finishos.exe", "sleep 3\ntouch \"$WINCE_ROOT/ran\"");
+        var start = new System.Diagnostics.ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "SpecialFile"));
+        start.Environment["WINCE_ROOT"] = root;
+        using (var specialFile = System.Diagnostics.Process.Start(start))
+            specialFile.WaitForExit();
+        Assert.False(File.Exists(ran));
+        Assert.True(WaitFor(() => File.Exists(ran)));
+    }
+
+    [Fact]
+    public void LaunchAppWaitsForExitAndPassesArguments()
+    {
+        string script = Script(TempDir(), "args.exe", "sleep 1\necho \"$# $@\" > \"$0.out\"");
+        Process.LaunchApp(script, "a b", true);
+        Assert.Equal("2 a b\n", File.ReadAllText(script + ".out"));
+    }
+
+    [Fact]
+    public void LaunchAppOfMissingFileReturns()
+    {
+        Process.LaunchApp(Path.Combine(TempDir(), "missing.exe"), "", true);
+    }
+}
