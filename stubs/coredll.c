@@ -3,6 +3,7 @@
  * library under each name that src/Process.cs imports, so no state is kept between calls: a
  * process or thread handle is the process ID itself. */
 #include <errno.h>
+#include <signal.h>
 #include <spawn.h>
 #include <stdint.h>
 #include <stdlib.h>
@@ -89,4 +90,19 @@ int GetExitCodeProcess(intptr_t handle, int *exitCode)
 int CloseHandle(intptr_t handle)
 {
     return handle != 0;
+}
+
+intptr_t OpenProcess(int access, int inherit, int pid)
+{
+    return pid > 0 && kill(pid, 0) == 0 ? pid : 0;
+}
+
+/* Waits for the process where it is a child of the caller, so that it is gone on return. */
+int TerminateProcess(intptr_t handle, uint32_t exitCode)
+{
+    if (handle <= 0 || kill((pid_t)handle, SIGKILL) < 0)
+        return 0;
+    while (waitpid((pid_t)handle, NULL, 0) < 0 && errno == EINTR)
+        ;
+    return 1;
 }

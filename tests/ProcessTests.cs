@@ -54,4 +54,21 @@ public class ProcessTests
     {
         Process.LaunchApp(Path.Combine(TempDir(), "missing.exe"), "", true);
     }
+
+    [Fact]
+    public void GetProcessesListsLaunchedProgramUntilKilled()
+    {
+        string name = "nap" + Random.Shared.Next(100000, 1000000) + ".exe";
+        string sleeper = Path.Combine(TempDir(), name);
+        File.Copy("/bin/sleep", sleeper);
+        Process.LaunchApp(sleeper, "60", false);
+
+        Process process = Process.GetProcesses().Single(p => p.ProcessName == name);
+        Assert.Equal(sleeper, File.ResolveLinkTarget("/proc/" + process.Handle + "/exe", false).FullName);
+        Assert.True(process.ThreadCount >= 1);
+        process.Kill();
+        Assert.DoesNotContain(Process.GetProcesses(), p => p.ProcessName == name);
+        // It has ended now: a second Kill finds nothing to end.
+        process.Kill();
+    }
 }
