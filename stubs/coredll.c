@@ -1,5 +1,6 @@
 /* Stand-in for the Windows CE device's coredll.dll, with only the functions that src/Process.cs
- * calls, doing their work on Linux: programs start and are waited for through POSIX calls. The build loads a copy of this
+ * calls, doing their work on Linux: programs start and are waited for through POSIX calls, and
+ * windows are the X11 windows of the display that DISPLAY names. The build loads a copy of this
  * library under each name that src/Process.cs imports, so no state is kept between calls: a
  * process or thread handle is the process ID itself. */
 #include <errno.h>
@@ -9,7 +10,9 @@
 #include <stdlib.h>
 #include <sys/wait.h>
 #include <unistd.h>
-#include <string.h>
+#include <X11/Xlib.h>
+#include <X11/Xutil.h>
+#include "utf16.h"
 
 #define WAIT_OBJECT_0 0u
 #define WAIT_FAILED 0xFFFFFFFFu
@@ -105,4 +108,65 @@ int TerminateProcess(intptr_t handle, uint32_t exitCode)
     while (waitpid((pid_t)handle, NULL, 0) < 0 && errno == EINTR)
         ;
     return 1;
+}
+
+/* A window may be gone between two requests; its errors are dropped instead of ending the process. */
+static int IgnoreXError(Display *display, XErrorEvent *error)
+{
+    return 0;
+}
+
+intptr_t FindWindow(const char *className, const char *windowName)
+{
+    Display *display = XOpenDisplay(NULL);
+    Window root, parent, *children, found = 0;
+    unsigned int count;
+
+    if (!display)
+        return 0;
+    XSetErrorHandler(IgnoreXError);
+    if (XQueryTree(display, DefaultRootWindow(display), &root, &parent, &children, &count))
+    {
+        for (unsigned int i = 0; i < count && !found; i++)
+        {
+            char *title = NULL;
+            XClassHint hint = { NULL, NULL };
+
+            if ((!windowName || (XFetchName(display, children[i], &title) && strcmp(title, windowName) == 0))
+                && (!className || (XGetClassHint(display, children[i], &hint) && strcmp(hint.res_class, className) == 0)))
+                found = children[i];
+            XFree(title);
+            XFree(hint.res_name);
+            XFree(hint.res_class);
+        }
+        XFree(children);
+    }
+    XCloseDisplay(display);
+    return (intptr_t)found;
+}
+
+int SetForegroundWindow(intptr_t handle)
+{
+    Display *display;
+
+    if (!handle || !(display = XOpenDisplay(NULL)))
+        return 0;
+    XSetErrorHandler(IgnoreXError);
+    XRaiseWindow(display, (Window)handle);
+    XSetInputFocus(display, (Window)handle, RevertToParent, CurrentTime);
+    XSync(display, False);
+    XCloseDisplay(display);
+    return 1;
+}
+
+/* For a null module, the full path of the running executable; nSize counts UTF-16 characters. */
+int GetModuleFileName(intptr_t module, uint16_t *fileName, int size)
+{
+    char path[4096];
+    ssize_t length;
+
+    if (module || size <= 0 || (length = readlink("/proc/self/exe", path, sizeof path - 1)) < 0)
+        return 0;
+    path[length] = 0;
+    return to_utf16(path, fileName, size);
 }

@@ -71,4 +71,39 @@ public class ProcessTests
         // It has ended now: a second Kill finds nothing to end.
         process.Kill();
     }
+
+    [Fact]
+    public void FindWindowByNameAndSetForegroundWindow()
+    {
+        using var first = System.Diagnostics.Process.Start("xmessage", "-title wince-first first");
+        using var second = System.Diagnostics.Process.Start("xmessage", "-title wince-second second");
+        try
+        {
+            IntPtr a = IntPtr.Zero, b = IntPtr.Zero;
+            Assert.True(WaitFor(() => (a = Process.FindWindowByName("wince-first")) != IntPtr.Zero
+                                   && (b = Process.FindWindowByName("wince-second")) != IntPtr.Zero));
+            Assert.NotEqual(a, b);
+            Assert.Equal(IntPtr.Zero, Process.FindWindowByName("wince-none"));
+            Assert.True(Process.SetForegroundWindow(b));
+            Assert.Contains("focus:  window 0x" + b.ToString("x") + ",", Xdpyinfo());
+        }
+        finally
+        {
+            first.Kill();
+            second.Kill();
+        }
+    }
+
+    static string Xdpyinfo()
+    {
+        var start = new System.Diagnostics.ProcessStartInfo("xdpyinfo") { RedirectStandardOutput = true };
+        using var xdpyinfo = System.Diagnostics.Process.Start(start);
+        return xdpyinfo.StandardOutput.ReadToEnd();
+    }
+
+    [Fact]
+    public void GetRunningFilenameIsTheProcessPath()
+    {
+        Assert.Equal(Environment.ProcessPath, Process.GetRunningFilename());
+    }
 }
