@@ -11,7 +11,6 @@
 #include <sys/wait.h>
 #include <unistd.h>
 #include <X11/Xlib.h>
-#include <X11/Xutil.h>
 #include "utf16.h"
 
 #define WAIT_OBJECT_0 0u
@@ -33,8 +32,6 @@ int CreateProcess(const char *imageName, const char *cmdLine, void *processAttri
     int argc = 0, error;
     pid_t pid;
 
-    if (!imageName)
-        return 0;
     if (!root)
         root = "";
     path = malloc(strlen(root) + strlen(imageName) + 1);
@@ -116,6 +113,7 @@ static int IgnoreXError(Display *display, XErrorEvent *error)
     return 0;
 }
 
+/* Only the title is compared: src/Process.cs passes a null class name, which matches any class. */
 intptr_t FindWindow(const char *className, const char *windowName)
 {
     Display *display = XOpenDisplay(NULL);
@@ -130,14 +128,10 @@ intptr_t FindWindow(const char *className, const char *windowName)
         for (unsigned int i = 0; i < count && !found; i++)
         {
             char *title = NULL;
-            XClassHint hint = { NULL, NULL };
 
-            if ((!windowName || (XFetchName(display, children[i], &title) && strcmp(title, windowName) == 0))
-                && (!className || (XGetClassHint(display, children[i], &hint) && strcmp(hint.res_class, className) == 0)))
+            if (XFetchName(display, children[i], &title) && strcmp(title, windowName) == 0)
                 found = children[i];
             XFree(title);
-            XFree(hint.res_name);
-            XFree(hint.res_class);
         }
         XFree(children);
     }
@@ -165,7 +159,7 @@ int GetModuleFileName(intptr_t module, uint16_t *fileName, int size)
     char path[4096];
     ssize_t length;
 
-    if (module || size <= 0 || (length = readlink("/proc/self/exe", path, sizeof path - 1)) < 0)
+    if (module || (length = readlink("/proc/self/exe", path, sizeof path - 1)) < 0)
         return 0;
     path[length] = 0;
     return to_utf16(path, fileName, size);

@@ -82,7 +82,7 @@ static int Fill(Snapshot *snapshot, uint8_t *pe)
     uint32_t size;
     Entry *entry;
 
-    if (!snapshot || !pe || (memcpy(&size, pe, 4), size < ENTRY_SIZE) || snapshot->next >= snapshot->count)
+    if (!snapshot || (memcpy(&size, pe, 4), size < ENTRY_SIZE) || snapshot->next >= snapshot->count)
         return 0;
     entry = &snapshot->entries[snapshot->next++];
     memset(pe + 4, 0, ENTRY_SIZE - 4);
