@@ -107,8 +107,7 @@ public class Process
         private const int PriClassBaseOffset = 28;
         private const int dwFlagsOffset = 32;
         /// <summary>
-        /// The file name takes MAX_PATH UTF-16 characters, but GetString reads only MAX_PATH bytes,
-        /// so the buffer holds at most 130 characters.
+        /// The file name takes MAX_PATH UTF-16 characters, so GetString reads MAX_PATH * 2 bytes.
         /// </summary>
         private const int ExeFileOffset = 36;
         private const int MemoryBaseOffset = 556;
@@ -146,7 +145,7 @@ public class Process
             this.th32ParentProcessID = GetUInt(aData, ParentProcessIDOffset);
             this.pcPriClassBase = GetUInt(aData, PriClassBaseOffset);
             this.dwFlags = GetUInt(aData, dwFlagsOffset);
-            this.szExeFile = GetString(aData, ExeFileOffset, MAX_PATH);
+            this.szExeFile = GetString(aData, ExeFileOffset, MAX_PATH * 2);
             this.th32MemoryBase = GetUInt(aData, MemoryBaseOffset);
             this.th32AccessKey = GetUInt(aData, AccessKeyOffset);
 
@@ -229,9 +228,8 @@ public class Process
         // as a handle.
         IntPtr handle = OpenProcess(PROCESS_TERMINATE, false, (int)this.handle);
 
-        // Only INVALID_HANDLE_VALUE is compared here, so a zero handle from a failed open still
-        // goes on to terminate and close.
-        if (handle != (IntPtr)INVALID_HANDLE_VALUE)
+        // A failed open returns zero, so terminate and close run only on a handle that was opened.
+        if (handle != IntPtr.Zero)
         {
             TerminateProcess(handle, 0);
             CloseHandle(handle);
@@ -266,8 +264,7 @@ public class Process
     extern static int GetExitCodeProcess(IntPtr handle, ref int lpExitCode);
 
     /// <summary>
-    /// The return value of CreateProcess is not checked; if the start fails, pi stays zero and the
-    /// wait and close calls get zero handles.
+    /// Throws when CreateProcess fails, so the wait and close calls never get zero handles.
     /// </summary>
     public static void LaunchApp(string filename, string paramaters, bool waitForExit)
     {
@@ -275,8 +272,11 @@ public class Process
         // Startup info is passed as 128 zeroed bytes.
         byte[] si = new byte[128];
 
-        CreateProcess(filename, paramaters, IntPtr.Zero, IntPtr.Zero, 0, 0, IntPtr.Zero, IntPtr.Zero, si, pi);
-        // Without a wait, the handles in pi are never closed.
+        if (CreateProcess(filename, paramaters, IntPtr.Zero, IntPtr.Zero, 0, 0, IntPtr.Zero, IntPtr.Zero, si, pi) == 0)
+        {
+            throw new Exception("Unable to start " + filename);
+        }
+        // The handles in pi are closed whether or not it waits.
         if (waitForExit == true)
         {
             // UInt32.MaxValue is the infinite timeout, so this blocks until the child exits.
@@ -284,9 +284,9 @@ public class Process
             int i = 0;
             // The exit code is read into a local and then dropped.
             GetExitCodeProcess(pi.hProcess, ref i);
-            CloseHandle(pi.hProcess);
-            CloseHandle(pi.hThread);
         }
+        CloseHandle(pi.hProcess);
+        CloseHandle(pi.hThread);
     }
 
     [DllImport("coredll.dll")]
@@ -333,8 +333,8 @@ public class Process
             }
             catch (Exception ex)
             {
-                // The snapshot is closed only on the normal path; when this rethrows, the close
-                // call below is skipped.
+                // The snapshot is closed here too, as the close call below is skipped on a rethrow.
+                CloseToolhelp32Snapshot(handle);
                 throw new Exception("Exception: " + ex.Message);
             }
 

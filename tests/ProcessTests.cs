@@ -50,9 +50,9 @@ public class ProcessTests
     }
 
     [Fact]
-    public void LaunchAppOfMissingFileReturns()
+    public void LaunchAppOfMissingFileThrows()
     {
-        Process.LaunchApp(Path.Combine(TempDir(), "missing.exe"), "", true);
+        Assert.Throws<Exception>(() => Process.LaunchApp(Path.Combine(TempDir(), "missing.exe"), "", true));
     }
 
     [Fact]
