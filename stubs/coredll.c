@@ -62,8 +62,6 @@ uint32_t WaitForSingleObject(intptr_t handle, uint32_t milliseconds)
     siginfo_t info;
     int result;
 
-    if (handle <= 0)
-        return WAIT_FAILED;
     do
         result = waitid(P_PID, (id_t)handle, &info, WEXITED | WNOWAIT);
     while (result < 0 && errno == EINTR);
@@ -75,8 +73,6 @@ int GetExitCodeProcess(intptr_t handle, int *exitCode)
     int status;
     pid_t result;
 
-    if (handle <= 0)
-        return 0;
     do
         result = waitpid((pid_t)handle, &status, WNOHANG);
     while (result < 0 && errno == EINTR);
