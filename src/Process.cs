@@ -266,24 +266,24 @@ public class Process
     /// <summary>
     /// Throws when CreateProcess fails, so the wait and close calls never get zero handles.
     /// </summary>
-    public static void LaunchApp(string filename, string paramaters, bool waitForExit)
+    public static void LaunchApp(string filename, string parameters, bool waitForExit)
     {
         ProcessInfo pi = new ProcessInfo();
         // Startup info is passed as 128 zeroed bytes.
         byte[] si = new byte[128];
 
-        if (CreateProcess(filename, paramaters, IntPtr.Zero, IntPtr.Zero, 0, 0, IntPtr.Zero, IntPtr.Zero, si, pi) == 0)
+        if (CreateProcess(filename, parameters, IntPtr.Zero, IntPtr.Zero, 0, 0, IntPtr.Zero, IntPtr.Zero, si, pi) == 0)
         {
             throw new Exception("Unable to start " + filename);
         }
         // The handles in pi are closed whether or not it waits.
-        if (waitForExit == true)
+        if (waitForExit)
         {
             // UInt32.MaxValue is the infinite timeout, so this blocks until the child exits.
             WaitForSingleObject(pi.hProcess, UInt32.MaxValue);
-            int i = 0;
+            int exitCode = 0;
             // The exit code is read into a local and then dropped.
-            GetExitCodeProcess(pi.hProcess, ref i);
+            GetExitCodeProcess(pi.hProcess, ref exitCode);
         }
         CloseHandle(pi.hProcess);
         CloseHandle(pi.hThread);
