@@ -175,8 +175,7 @@ public class Process
 
         static string GetString(byte[] aData, int Offset, int Length)
         {
-            string text = Encoding.Unicode.GetString(aData, Offset, Length);
-            return text;
+            return Encoding.Unicode.GetString(aData, Offset, Length);
         }
 
         static void SetString(byte[] aData, int Offset, string Value)
@@ -310,12 +309,9 @@ public class Process
         {
             try
             {
-                PROCESSENTRY32 procEntry;
-                PROCESSENTRY32 p = new PROCESSENTRY32();
-
                 // One buffer is reused for every entry; each pass copies its fields into a new
                 // PROCESSENTRY32 before the next call overwrites it.
-                byte[] buffer = p.ToByteArray();
+                byte[] buffer = new PROCESSENTRY32().ToByteArray();
 
                 int result = Process32First(handle, buffer);
 
@@ -323,10 +319,9 @@ public class Process
                 // also end it.
                 while (result == 1)
                 {
-                    procEntry = new PROCESSENTRY32(buffer);
+                    PROCESSENTRY32 procEntry = new PROCESSENTRY32(buffer);
 
-                    Process process = new Process(new IntPtr((int)procEntry.PID), procEntry.Name, (int)procEntry.ThreadCount, (int)procEntry.BaseAddress);
-                    processes.Add(process);
+                    processes.Add(new Process(new IntPtr((int)procEntry.PID), procEntry.Name, (int)procEntry.ThreadCount, (int)procEntry.BaseAddress));
 
                     result = Process32Next(handle, buffer);
                 }
@@ -353,15 +348,13 @@ public class Process
         {
             Byte[] moduleFileName = new Byte[1024];
             // The size is given in characters: 1024 bytes / 2 = 512 UTF-16 characters.
-            int result = GetModuleFileName(IntPtr.Zero, moduleFileName, (int)(moduleFileName.Length / 2));
+            int result = GetModuleFileName(IntPtr.Zero, moduleFileName, moduleFileName.Length / 2);
             if (result > 0)
             {
 
                 // The result counts characters, so it is doubled to get bytes; for example, 20
                 // characters are read as 40 bytes.
-                string filename = System.Text.Encoding.Unicode.GetString(moduleFileName, 0, result * 2);
-
-                return filename;
+                return Encoding.Unicode.GetString(moduleFileName, 0, result * 2);
             }
             else
             {
