@@ -158,5 +158,5 @@ int GetModuleFileName(intptr_t module, uint16_t *fileName, int size)
     if (module || (length = readlink("/proc/self/exe", path, sizeof path - 1)) < 0)
         return 0;
     path[length] = 0;
-    return to_utf16(path, fileName, size);
+    return ToUtf16(path, fileName, size);
 }

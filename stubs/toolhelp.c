@@ -89,7 +89,7 @@ static int Fill(Snapshot *snapshot, uint8_t *pe)
     memcpy(pe + 8, &entry->pid, 4);
     memcpy(pe + 20, &entry->threads, 4);
     memcpy(pe + 24, &entry->parent, 4);
-    to_utf16(entry->name, (uint16_t *)(pe + 36), MAX_PATH);
+    ToUtf16(entry->name, (uint16_t *)(pe + 36), MAX_PATH);
     memcpy(pe + 556, &entry->base, 4);
     return 1;
 }

@@ -5,7 +5,7 @@
 #include <string.h>
 
 /* Writes at most max units, the closing null among them; returns the count before that null. */
-static int to_utf16(const char *text, uint16_t *out, int max)
+static int ToUtf16(const char *text, uint16_t *out, int max)
 {
     iconv_t cd = iconv_open("UTF-16LE", "UTF-8");
     char *in = (char *)text, *next = (char *)out;
